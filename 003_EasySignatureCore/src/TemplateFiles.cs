@@ -1,0 +1,21 @@
+namespace EasySignature.Core;
+
+internal static class TemplateFiles {
+    /// <summary>
+    /// Takes the first name that has all formats, then the first with any format. Otherwise it
+    /// falls back to folderName even if no file exists.
+    /// </summary>
+    internal static string SourceName(string directory, string folderName, string defaultName) {
+        var names = new[] { folderName, defaultName, "default" }
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        // Every name is validated before any file lookup.
+        foreach (var name in names) SafePaths.ValidateName(name);
+
+        // Bevorzugt wird ein vollständiger HTML/RTF/TXT-Satz.
+        return names.FirstOrDefault(name => Enum.GetValues<TemplateFormat>()
+            .All(format => File.Exists(SafePaths.Child(directory, name + format.Extension())))) ??
+            names.FirstOrDefault(name => Enum.GetValues<TemplateFormat>()
+                .Any(format => File.Exists(SafePaths.Child(directory, name + format.Extension())))) ??
+            folderName;
+    }
+}

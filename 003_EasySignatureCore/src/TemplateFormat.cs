@@ -1,0 +1,6 @@
+namespace EasySignature.Core;
+
+/// <summary>
+/// Template source formats; ForUser reads only the .htm and .txt files.
+/// </summary>
+public enum TemplateFormat { Rtf, Html, Text }
