@@ -1,4 +1,5 @@
 using System.Runtime.Versioning; using System.Security.Principal; using EasySignature.Core;
+using EasySignature.Windows;
 namespace EasySignature.App;
 enum ApplicationCommand { Manage, Help, OnlineHelp, CurrentUser, Run, RefreshDirectory, CheckOutlook }
 static class Theme {
@@ -55,3 +56,47 @@ Control Group(string caption,string[] properties){var panel=new TableLayoutPanel
  /// values in place.
  /// </summary>
  void AcceptInput(){try{var user=new UserSignatureData();foreach(var field in UserFields.All)field.Write(user,inputs[field.PropertyName].Text);UserFields.Validate(new[]{user},int.MaxValue);_=new System.Security.Principal.SecurityIdentifier(user.Sid);SafePaths.ValidateName(user.DisplayName);var duplicate=validate?.Invoke(user);if(duplicate!=null)throw new InvalidDataException(duplicate);edited=user;DialogResult=DialogResult.OK;}catch(Exception exception)when(exception is InvalidDataException or ArgumentException or InvalidOperationException){error.Text=exception.Message;}}}
+/// <summary>
+/// Start of the program. A start parameter names a command, such as /Run; without one the
+/// administration window opens.
+/// </summary>
+static class Program{
+ /// <summary>
+ /// A failed command shows its message and ends the process with exit code 1; an unknown
+ /// parameter shows the start parameters with a note and ends with 2.
+ /// </summary>
+ [STAThread]
+ static int Main(string[] args){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);var directory=AppDomain.CurrentDomain.BaseDirectory;var command=ParseCommand(args);
+  try{
+   var application=new SignatureApplication(directory);
+   switch(command){
+    case null:ShowHelp(directory,args,$"Unbekannter Startparameter „{args[0]}“.");return 2;
+    case ApplicationCommand.Manage:Application.Run(new MainForm(application,args));break;
+    case ApplicationCommand.Help:ShowHelp(directory,args,null);break;
+    case ApplicationCommand.OnlineHelp:OpenLink(Path.Combine(directory,"README.md"));break;
+    case ApplicationCommand.CurrentUser:{using var identity=WindowsIdentity.GetCurrent();var sid=identity.User?.Value??throw new InvalidOperationException("Die SID des aktuellen Benutzers ist nicht verfügbar.");Inform($"Angemeldeter Benutzer: {identity.Name}\nSID: {sid}\n\nDie SID in der Benutzerliste als SID eintragen.",MessageBoxIcon.Information);break;}
+    case ApplicationCommand.Run:{var result=application.Run();if(result.Messages.Count>0)Inform("Signaturen erstellt: "+string.Join(", ",result.SignatureNames)+"\n\n"+string.Join("\n",result.Messages),MessageBoxIcon.Warning);break;}
+    case ApplicationCommand.RefreshDirectory:Inform($"{application.RefreshSelectedUsersAsync().GetAwaiter().GetResult()} Benutzer aus Active Directory aktualisiert.",MessageBoxIcon.Information);break;
+    case ApplicationCommand.CheckOutlook:{using var form=new OutlookAccountsForm(application.CheckOutlook());form.ShowDialog();break;}
+   }
+   return 0;
+  }catch(Exception exception)when(exception is not OutOfMemoryException){Inform(exception.Message,MessageBoxIcon.Error);return 1;}
+ }
+ /// <summary>
+ /// The first argument names the command, with or without a leading / or -, case ignored. No
+ /// argument means Manage; an unknown name gives null.
+ /// </summary>
+ internal static ApplicationCommand? ParseCommand(IReadOnlyList<string> args){if(args.Count==0)return ApplicationCommand.Manage;var name=args[0].TrimStart('/','-');return Enum.GetValues(typeof(ApplicationCommand)).Cast<ApplicationCommand?>().FirstOrDefault(c=>c.ToString()!.Equals(name,StringComparison.OrdinalIgnoreCase));}
+ /// <summary>
+ /// Opens a file, folder or address with the system's handler.
+ /// </summary>
+ internal static void OpenLink(string target){using var _=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target){UseShellExecute=true});}
+ static void Inform(string message,MessageBoxIcon icon)=>MessageBox.Show(message,"EasySignature",MessageBoxButtons.OK,icon);
+ static void ShowHelp(string directory,IReadOnlyList<string>args,string? note){using var form=new Form{Text="EasySignature · Startparameter",Font=new("Segoe UI",10),BackColor=Theme.Canvas,Size=new(900,640),StartPosition=FormStartPosition.CenterScreen,Padding=new(16)};var page=new StartParametersPage(directory,args);if(note is null)form.Controls.Add(page);else form.Controls.Add(Theme.Stack((Theme.Label(note,11,true,Theme.Warning),SizeType.AutoSize,0),(page,SizeType.Percent,100)));Application.Run(form);}
+}
+/// <summary>
+/// The question asked before unsaved templates, settings or users are left behind.
+/// </summary>
+static class AppDialogs{
+ internal static DialogResult Unsaved(IWin32Window owner,string message)=>MessageBox.Show(owner,message+"\n\nÄnderungen jetzt speichern?","Ungespeicherte Änderungen",MessageBoxButtons.YesNoCancel,MessageBoxIcon.Warning);
+}

@@ -329,9 +329,9 @@ public sealed class TemplateManagementPage : UserControl
         // Save and Discard are enabled only while the editor differs from the baseline.
         save.Enabled = discard.Enabled = hasDocument && dirty;
         preview.Enabled = hasDocument;
-        insertImage.Enabled = hasDocument && selectedFormat != EasySignature.Core.TemplateFormat.Txt;
+        insertImage.Enabled = hasDocument && selectedFormat != EasySignature.Core.TemplateFormat.Text;
         embedImages.Enabled = hasDocument && selectedFormat == EasySignature.Core.TemplateFormat.Html;
-        insertImage.Visible = selectedFormat != EasySignature.Core.TemplateFormat.Txt;
+        insertImage.Visible = selectedFormat != EasySignature.Core.TemplateFormat.Text;
         embedImages.Visible = selectedFormat == EasySignature.Core.TemplateFormat.Html;
         external.Enabled = hasDocument;
         insert.Enabled = condition.Enabled = placeholders.Enabled = hasDocument;
@@ -426,7 +426,7 @@ public sealed class TemplateManagementPage : UserControl
 
     private void InsertImage()
     {
-        if (document is null || selectedFormat == EasySignature.Core.TemplateFormat.Txt) return;
+        if (document is null || selectedFormat == EasySignature.Core.TemplateFormat.Text) return;
         using var dialog = new ImageImportForm(allowWebLocation: selectedFormat == EasySignature.Core.TemplateFormat.Html);
         if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Result is not { } result) return;
         InsertImportedImage(result);
@@ -434,7 +434,7 @@ public sealed class TemplateManagementPage : UserControl
 
     internal void InsertImportedImage(ImportedSignatureImage result)
     {
-        if (document is null || selectedFormat == EasySignature.Core.TemplateFormat.Txt) return;
+        if (document is null || selectedFormat == EasySignature.Core.TemplateFormat.Text) return;
         if (selectedFormat == EasySignature.Core.TemplateFormat.Rtf)
         {
             rich.SelectedRtf = result.Image.Rtf(result.Width, result.Height);
@@ -566,7 +566,7 @@ public sealed class TemplateManagementPage : UserControl
                 return;
             }
 
-            if (selectedFormat == TemplateFormat.Txt)
+            if (selectedFormat == TemplateFormat.Text)
                 display.Text = SignatureRenderer.Text(text.Text, choice.User);
         }
         previewUser.SelectedIndexChanged += (_, _) => Run(Render);

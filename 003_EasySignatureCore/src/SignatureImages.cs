@@ -16,10 +16,10 @@ public static partial class SignatureImages {
     /// Verweise, die nicht aufgelöst werden können, bleiben unverändert.
     /// </summary>
     public static string EmbedReferences(string html, string templateDirectory,
-            Func<string, SignatureImage>? resolveMissing = null) {
+            Func<string, SignatureImage?>? resolveMissing = null) {
         // Cache keyed by the exact reference text, so each distinct reference is read and checked
-        // once per call. Failures are not cached, so a failing reference is tried again each time
-        // it appears.
+        // once per call. A picture chosen through resolveMissing serves the same reference again;
+        // a skipped reference is asked for again each time it appears.
         var resolved = new Dictionary<string, SignatureImage>(StringComparer.Ordinal);
 
         return ReplaceSources(html, reference => {
@@ -29,13 +29,16 @@ public static partial class SignatureImages {
                     resolved[reference] = image;
                 }
 
-                return image.ToDataUri();
+                return image.DataUri;
             } catch (Exception exception) when (exception is IOException or
                     UnauthorizedAccessException or InvalidDataException or
                     ArgumentException or NotSupportedException) {
-                // An unchanged return value makes ReplaceSources keep the original attribute text
+                // The caller may pick a picture for a reference that cannot be read. Without one,
+                // the unchanged return value makes ReplaceSources keep the original attribute text
                 // exactly as written.
-                return reference;
+                if (resolveMissing?.Invoke(reference) is not { } chosen) return reference;
+                resolved[reference] = chosen;
+                return chosen.DataUri;
             }
         });
     }

@@ -10,6 +10,8 @@ using System.IO;
 
 namespace EasySignature.Core;
 
+public sealed record InlineSignatureImage(string FileName, string ContentType, string Base64);
+
 public sealed record WebSignature(string Id, string Name, string Html, string Text, IReadOnlyList<InlineSignatureImage> Images);
 
 public sealed record WebSignatureResponse(string EmailAddress, string DefaultId, IReadOnlyList<WebSignature> Signatures);
