@@ -37,8 +37,8 @@ public static class OutlookSignaturePlanner
                 warnings.Add("Mehrere kontobezogene Signaturen vorhanden; bitte die gewünschte Signatur in Outlook auswählen.");
             string? Choose(string? current, string caption)
             {
-                // For managed accounts without setDefault, the result is always null.
-                if (isManaged && !setDefault) return null;
+                // For managed accounts without setDefault, the current assignment is kept.
+                if (isManaged && !setDefault) return current;
                 // An empty current value on an unmanaged account is kept as is and produces no
                 // warning.
                 if (current == "" && !isManaged) return current;

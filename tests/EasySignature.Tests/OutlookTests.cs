@@ -111,15 +111,17 @@ public sealed class OutlookTests : IDisposable
     }
 
     [Fact]
-    public void GlobalDefaultsAreSetWithoutAccountsAndRemovedForManagedOnes()
+    public void GlobalDefaultsAreSetWithoutAccountsAndRemovedForManagedOnesThatKeepTheirOwn()
     {
         const string mail = @"Software\Microsoft\Office\16.0\Outlook\Options\Mail";
         Service.Apply(new OutlookSignaturePlan(Array.Empty<OutlookSignatureAssignment>()), "anna", true);
         Assert.Equal("anna", user.OpenSubKey(mail)!.GetValue("ReplySignature"));
 
-        using (var key = Account("00000001")) key.SetValue("Email", "anna@example.com");
+        using (var key = Account("00000001")) { key.SetValue("Email", "anna@example.com"); key.SetValue("New Signature", "Alt"); }
         var plan = OutlookSignaturePlanner.Create(Service.ReadAccounts(), new[] { new MailboxSignatures("anna@example.com", new[] { "anna" }) }, new[] { "anna" }, false);
         Service.Apply(plan, "anna", false);
+
+        Assert.Equal("Alt", Value("00000001", "New Signature"));
 
         Assert.Null(user.OpenSubKey(mail)!.GetValue("ReplySignature"));
         Assert.Null(user.OpenSubKey(mail)!.GetValue("NewSignature"));
