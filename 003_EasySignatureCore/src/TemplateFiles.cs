@@ -3,7 +3,8 @@ namespace EasySignature.Core;
 internal static class TemplateFiles {
     /// <summary>
     /// Takes the first name that has all formats, then the first with the HTML and text formats
-    /// that ForUser reads. Otherwise it falls back to folderName even if no file exists.
+    /// that ForUser reads, then the first with any format. Otherwise it falls back to folderName
+    /// even if no file exists.
     /// </summary>
     internal static string SourceName(string directory, string folderName, string defaultName) {
         var names = new[] { folderName, defaultName, "default" }
@@ -16,6 +17,8 @@ internal static class TemplateFiles {
             .All(format => File.Exists(SafePaths.Child(directory, name + format.Extension())))) ??
             names.FirstOrDefault(name => new[] { TemplateFormat.Html, TemplateFormat.Text }
                 .All(format => File.Exists(SafePaths.Child(directory, name + format.Extension())))) ??
+            names.FirstOrDefault(name => Enum.GetValues<TemplateFormat>()
+                .Any(format => File.Exists(SafePaths.Child(directory, name + format.Extension())))) ??
             folderName;
     }
 }
