@@ -62,9 +62,8 @@ public sealed class MainForm : Form
         MinimumSize = new(1080, 760);
         Size = new(1420, 920);
         StartPosition = FormStartPosition.CenterScreen;
-        var imagePath = typeof(MainForm).Assembly.Location;
         // ProcessPath can be null; the assembly location is then used for the icon.
-        Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? imagePath)!;
+        Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? typeof(MainForm).Assembly.Location)!;
         BuildShell();
         ConfigureUserGrids();
         // InitializeAsync handles its own exceptions, so this async event handler does not fail
@@ -717,8 +716,8 @@ public sealed class MainForm : Form
     {
         UseWaitCursor = value;
         // Only the pages are disabled while loading; the navigation buttons stay usable.
-        foreach (var (Page, _, _, _) in navigation.Values)
-            Page.Enabled = !value;
+        foreach (var (page, _, _, _) in navigation.Values)
+            page.Enabled = !value;
     }
 
     private void AddDirectoryUsers(bool all)

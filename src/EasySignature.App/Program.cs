@@ -55,7 +55,7 @@ Control Group(string caption,string[] properties){var panel=new TableLayoutPanel
  /// edited is replaced only after every check passes, so a failed attempt leaves the previous
  /// values in place.
  /// </summary>
- void AcceptInput(){try{var user=new UserSignatureData();foreach(var field in UserFields.All)field.Write(user,inputs[field.PropertyName].Text);UserFields.Validate(new[]{user},int.MaxValue);_=new System.Security.Principal.SecurityIdentifier(user.Sid);SafePaths.ValidateName(user.DisplayName);var duplicate=validate?.Invoke(user);if(duplicate!=null)throw new InvalidDataException(duplicate);edited=user;DialogResult=DialogResult.OK;}catch(Exception exception)when(exception is InvalidDataException or ArgumentException or InvalidOperationException){error.Text=exception.Message;}}}
+ void AcceptInput(){try{var user=new UserSignatureData();foreach(var field in UserFields.All)field.Write(user,inputs[field.PropertyName].Text);UserFields.Validate(new[]{user},int.MaxValue);_=new SecurityIdentifier(user.Sid);SafePaths.ValidateName(user.DisplayName);var duplicate=validate?.Invoke(user);if(duplicate!=null)throw new InvalidDataException(duplicate);edited=user;DialogResult=DialogResult.OK;}catch(Exception exception)when(exception is InvalidDataException or ArgumentException or InvalidOperationException){error.Text=exception.Message;}}}
 /// <summary>
 /// Start of the program. A start parameter names a command, such as /Run; without one the
 /// administration window opens.

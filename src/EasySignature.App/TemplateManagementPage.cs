@@ -275,7 +275,7 @@ public sealed class TemplateManagementPage : UserControl
         {
             if (selectedName is null) { notice.Text = "Eine Vorlage in der Liste auswählen."; return; }
             document = repository.Load(selectedName, selectedFormat);
-            if (selectedFormat == EasySignature.Core.TemplateFormat.Rtf)
+            if (selectedFormat == TemplateFormat.Rtf)
                 rich.Rtf = document.Content;
             else
                 ActiveTextEditor.Text = document.Content;
@@ -304,8 +304,8 @@ public sealed class TemplateManagementPage : UserControl
         finally { changing = false; UpdateActions(); UpdateFormatting(); UpdateAssignment(); }
     }
 
-    private TextBox ActiveTextEditor => selectedFormat == EasySignature.Core.TemplateFormat.Html ? html : text;
-    private string EditorContent => selectedFormat == EasySignature.Core.TemplateFormat.Rtf ? rich.Rtf ?? "" : ActiveTextEditor.Text;
+    private TextBox ActiveTextEditor => selectedFormat == TemplateFormat.Html ? html : text;
+    private string EditorContent => selectedFormat == TemplateFormat.Rtf ? rich.Rtf ?? "" : ActiveTextEditor.Text;
 
     private void MarkDirty()
     {
@@ -323,16 +323,16 @@ public sealed class TemplateManagementPage : UserControl
         heading.Text = selectedName is null ? "Keine Vorlage ausgewählt" : (document?.FileName ?? selectedName + TemplateFormats.Extension(selectedFormat)) + (dirty ? " · Ungespeichert" : "");
         notice.Visible = notice.Text.Length > 0;
         rich.ReadOnly = html.ReadOnly = text.ReadOnly = !hasDocument;
-        bool rtfFormat = selectedFormat == EasySignature.Core.TemplateFormat.Rtf;
+        bool rtfFormat = selectedFormat == TemplateFormat.Rtf;
         formatting.Enabled = hasDocument && rtfFormat;
         formatting.Visible = rtfFormat;
         // Save and Discard are enabled only while the editor differs from the baseline.
         save.Enabled = discard.Enabled = hasDocument && dirty;
         preview.Enabled = hasDocument;
-        insertImage.Enabled = hasDocument && selectedFormat != EasySignature.Core.TemplateFormat.Text;
-        embedImages.Enabled = hasDocument && selectedFormat == EasySignature.Core.TemplateFormat.Html;
-        insertImage.Visible = selectedFormat != EasySignature.Core.TemplateFormat.Text;
-        embedImages.Visible = selectedFormat == EasySignature.Core.TemplateFormat.Html;
+        insertImage.Enabled = hasDocument && selectedFormat != TemplateFormat.Text;
+        embedImages.Enabled = hasDocument && selectedFormat == TemplateFormat.Html;
+        insertImage.Visible = selectedFormat != TemplateFormat.Text;
+        embedImages.Visible = selectedFormat == TemplateFormat.Html;
         external.Enabled = hasDocument;
         insert.Enabled = condition.Enabled = placeholders.Enabled = hasDocument;
         copy.Enabled = selectedName is not null;
@@ -347,7 +347,7 @@ public sealed class TemplateManagementPage : UserControl
             // Conditions are checked on the visible text (rich.Text for RTF), so RTF control words
             // are not part of the check. If the check throws, Save is never reached and the editor
             // stays dirty.
-            TemplateConditions.Validate(selectedFormat == EasySignature.Core.TemplateFormat.Rtf ? rich.Text : ActiveTextEditor.Text);
+            TemplateConditions.Validate(selectedFormat == TemplateFormat.Rtf ? rich.Text : ActiveTextEditor.Text);
             var result = repository.Save(document, EditorContent);
             document = result.Document;
             // The new baseline is taken from the editor after saving, so further edits are
@@ -411,7 +411,7 @@ public sealed class TemplateManagementPage : UserControl
     private void InsertPlaceholder()
     {
         if (document is null || placeholders.SelectedItem is not PlaceholderChoice choice) return;
-        if (selectedFormat == EasySignature.Core.TemplateFormat.Rtf)
+        if (selectedFormat == TemplateFormat.Rtf)
         {
             rich.SelectedText = choice.Token;
             rich.Focus();
@@ -426,16 +426,16 @@ public sealed class TemplateManagementPage : UserControl
 
     private void InsertImage()
     {
-        if (document is null || selectedFormat == EasySignature.Core.TemplateFormat.Text) return;
-        using var dialog = new ImageImportForm(allowWebLocation: selectedFormat == EasySignature.Core.TemplateFormat.Html);
+        if (document is null || selectedFormat == TemplateFormat.Text) return;
+        using var dialog = new ImageImportForm(allowWebLocation: selectedFormat == TemplateFormat.Html);
         if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Result is not { } result) return;
         InsertImportedImage(result);
     }
 
     internal void InsertImportedImage(ImportedSignatureImage result)
     {
-        if (document is null || selectedFormat == EasySignature.Core.TemplateFormat.Text) return;
-        if (selectedFormat == EasySignature.Core.TemplateFormat.Rtf)
+        if (document is null || selectedFormat == TemplateFormat.Text) return;
+        if (selectedFormat == TemplateFormat.Rtf)
         {
             rich.SelectedRtf = result.Image.Rtf(result.Width, result.Height);
             rich.Focus();
@@ -450,7 +450,7 @@ public sealed class TemplateManagementPage : UserControl
 
     private void EmbedImages()
     {
-        if (document is null || selectedName is null || selectedFormat != EasySignature.Core.TemplateFormat.Html) return;
+        if (document is null || selectedName is null || selectedFormat != TemplateFormat.Html) return;
         try
         {
             // The callback returns null when the user cancels a single reference. Cancelling the
@@ -483,7 +483,7 @@ public sealed class TemplateManagementPage : UserControl
         if (document is null || placeholders.SelectedItem is not PlaceholderChoice choice) return;
         // Token[1..^1] removes the surrounding braces, so "{CITY}" becomes "{IF CITY}".
         string open = "{IF " + choice.Token[1..^1] + "}";
-        if (selectedFormat == EasySignature.Core.TemplateFormat.Rtf)
+        if (selectedFormat == TemplateFormat.Rtf)
         {
             int start = rich.SelectionStart;
             int length = rich.SelectionLength;
@@ -517,7 +517,7 @@ public sealed class TemplateManagementPage : UserControl
             string content = editor.SelectionLength == 0 ? choice.Caption + ": " + choice.Token : editor.SelectedText;
             // Only the HTML sample gets a paragraph wrapper. Selected HTML is wrapped exactly as
             // it is.
-            if (editor.SelectionLength == 0 && selectedFormat == EasySignature.Core.TemplateFormat.Html) content = "<p>" + content + "</p>";
+            if (editor.SelectionLength == 0 && selectedFormat == TemplateFormat.Html) content = "<p>" + content + "</p>";
             editor.SelectedText = open + content + "{ENDIF}";
             editor.Select(start + open.Length, content.Length);
             editor.Focus();
@@ -677,7 +677,7 @@ public sealed class TemplateManagementPage : UserControl
 
     private void TransformFont(Func<Font, Font> transform)
     {
-        if (document is null || selectedFormat != EasySignature.Core.TemplateFormat.Rtf) return;
+        if (document is null || selectedFormat != TemplateFormat.Rtf) return;
         // formattingSelection suppresses MarkDirty and UpdateFormatting while the selection is
         // moved character by character. The finally block restores the user's selection and then
         // checks dirtiness once.
@@ -717,7 +717,7 @@ public sealed class TemplateManagementPage : UserControl
 
     private void UpdateFormatting()
     {
-        if (changing || formattingSelection || selectedFormat != EasySignature.Core.TemplateFormat.Rtf) return;
+        if (changing || formattingSelection || selectedFormat != TemplateFormat.Rtf) return;
         // Setting the combo boxes here raises their SelectedIndexChanged. The flag stops that from
         // being read as a user choice and applied back through TransformFont.
         formattingSelection = true;

@@ -1,3 +1,7 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+
 namespace EasySignature.Core;
 
 public sealed class TemplateDocument
@@ -130,7 +134,7 @@ public sealed partial class TemplateRepository(string applicationDirectory)
         // int.MaxValue bytes.
         var currentBytes = new byte[checked((int)current.Length)];
         current.ReadExactly(currentBytes);
-        if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(System.Security.Cryptography.SHA256.HashData(currentBytes), System.Security.Cryptography.SHA256.HashData(document.OriginalBytes)))
+        if (!CryptographicOperations.FixedTimeEquals(SHA256.HashData(currentBytes), SHA256.HashData(document.OriginalBytes)))
         {
             throw new TemplateConflictException(document.Name);
         }
@@ -248,13 +252,13 @@ public sealed partial class TemplateRepository(string applicationDirectory)
         {
             // On .NET, code page 1252 is available only after the code-pages provider is
             // registered.
-            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // ExceptionFallback makes characters outside 1252 throw instead of silently becoming
             // '?'.
-            return System.Text.Encoding.GetEncoding(1252, System.Text.EncoderFallback.ExceptionFallback, System.Text.DecoderFallback.ExceptionFallback).GetBytes(content);
+            return Encoding.GetEncoding(1252, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback).GetBytes(content);
         }
 
-        var utf8 = new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true);
+        var utf8 = new UTF8Encoding(encoderShouldEmitUTF8Identifier: true);
         if (format == TemplateFormat.Html)
         {
             content = TemplateText.Utf8Html(content);
@@ -362,7 +366,7 @@ public sealed partial class TemplateRepository(string applicationDirectory)
         });
     }
 
-    private static string AttributeValue(System.Text.RegularExpressions.Match match)
+    private static string AttributeValue(Match match)
         => match.Groups["double"].Success ? match.Groups["double"].Value :
             match.Groups["single"].Success ? match.Groups["single"].Value : match.Groups["bare"].Value;
 
@@ -406,24 +410,24 @@ public sealed partial class TemplateRepository(string applicationDirectory)
     /// This matches href, src and background, optionally namespaced as in v:src or o:href, with
     /// double-quoted, single-quoted or bare values.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(
+    [GeneratedRegex(
         @"(?<prefix>\b(?:[\w.-]+:)?(?:href|src|background)\s*=\s*)(?:""(?<double>[^""]*)""|'(?<single>[^']*)'|(?<bare>[^\s>]+))",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex ReferenceAttribute();
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    private static partial Regex ReferenceAttribute();
 
-    [System.Text.RegularExpressions.GeneratedRegex(
+    [GeneratedRegex(
         @"\burl\s*\(\s*(?:""(?<double>[^""]*)""|'(?<single>[^']*)'|(?<bare>[^)\s]+))\s*\)",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex CssUrl();
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    private static partial Regex CssUrl();
 
     /// <summary>
     /// Splits on both '/' and '\', so Windows-style relative paths are rewritten too.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("[^/\\\\]+",
-        System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex PathSegment();
+    [GeneratedRegex("[^/\\\\]+",
+        RegexOptions.CultureInvariant)]
+    private static partial Regex PathSegment();
 
-    [System.Text.RegularExpressions.GeneratedRegex("(?<prefix><\\?xml\\b[^>]*\\bencoding\\s*=\\s*(?<quote>['\"]))[^'\"]+\\k<quote>",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex XmlEncoding();
+    [GeneratedRegex("(?<prefix><\\?xml\\b[^>]*\\bencoding\\s*=\\s*(?<quote>['\"]))[^'\"]+\\k<quote>",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    private static partial Regex XmlEncoding();
 }

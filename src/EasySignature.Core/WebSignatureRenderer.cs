@@ -171,7 +171,7 @@ public static partial class WebSignatureRenderer
         // Children are snapshotted because comments are removed while iterating.
         foreach (var child in node.ChildNodes.ToArray())
         {
-            if (child.NodeType == AngleSharp.Dom.NodeType.Comment) node.RemoveChild(child);
+            if (child.NodeType == NodeType.Comment) node.RemoveChild(child);
             else RemoveComments(child);
         }
     }

@@ -13,10 +13,8 @@ public sealed class OutlookRegistryService(
     RegistryKey? userRoot = null,
     RegistryKey? classesRoot = null)
 {
-    private readonly RegistryKey? _userRoot = userRoot;
-    private readonly RegistryKey? _classesRoot = classesRoot;
-    private RegistryKey UserRoot => _userRoot ?? Registry.CurrentUser;
-    private RegistryKey ClassesRoot => _classesRoot ?? Registry.ClassesRoot;
+    private RegistryKey UserRoot => userRoot ?? Registry.CurrentUser;
+    private RegistryKey ClassesRoot => classesRoot ?? Registry.ClassesRoot;
     private const string AccountSection = "9375CFF0413111d3B88A00104B2A6676";
 
     /// <summary>
