@@ -78,8 +78,7 @@ internal sealed class TemplateCopyForm : Form
         {
             var name = target.Text.Trim();
             if (source.SelectedItem is not TemplateInfo template) throw new InvalidDataException("Bitte eine Vorlage als Grundlage auswählen.");
-            foreach (var candidate in new[] { "" }.Concat(Enum.GetValues<TemplateFormat>().Select(f => f.Extension())))
-                SafePaths.ValidateName(name + candidate);
+            TemplateRepository.ValidateName(name);
             if (repository.List().Any(t => t.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) ||
                 File.Exists(Path.Combine(repository.RootDirectory, name)) || Directory.Exists(Path.Combine(repository.RootDirectory, name)))
                 throw new InvalidDataException($"Eine Vorlage mit dem Namen „{name}“ ist bereits vorhanden.");

@@ -214,7 +214,7 @@ public sealed partial class TemplateRepository(string applicationDirectory)
     /// The bare name and the name with every format extension must all pass SafePaths.ValidateName,
     /// since each may become a file name.
     /// </summary>
-    private static void ValidateName(string name)
+    public static void ValidateName(string name)
     {
         SafePaths.ValidateName(name);
         foreach (TemplateFormat format in Enum.GetValues<TemplateFormat>())

@@ -12,13 +12,11 @@ internal static class TemplateFiles {
         // Every name is validated before any file lookup.
         foreach (var name in names) SafePaths.ValidateName(name);
 
+        bool Exists(string name, TemplateFormat format) => File.Exists(SafePaths.Child(directory, name + format.Extension()));
         // Bevorzugt wird ein vollständiger HTML/RTF/TXT-Satz.
-        return names.FirstOrDefault(name => Enum.GetValues<TemplateFormat>()
-            .All(format => File.Exists(SafePaths.Child(directory, name + format.Extension())))) ??
-            names.FirstOrDefault(name => new[] { TemplateFormat.Html, TemplateFormat.Text }
-                .All(format => File.Exists(SafePaths.Child(directory, name + format.Extension())))) ??
-            names.FirstOrDefault(name => Enum.GetValues<TemplateFormat>()
-                .Any(format => File.Exists(SafePaths.Child(directory, name + format.Extension())))) ??
+        return names.FirstOrDefault(name => Enum.GetValues<TemplateFormat>().All(format => Exists(name, format))) ??
+            names.FirstOrDefault(name => new[] { TemplateFormat.Html, TemplateFormat.Text }.All(format => Exists(name, format))) ??
+            names.FirstOrDefault(name => Enum.GetValues<TemplateFormat>().Any(format => Exists(name, format))) ??
             folderName;
     }
 }
